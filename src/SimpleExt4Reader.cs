@@ -248,9 +248,9 @@ public class SimpleExt4Reader
             ushort recLen = BitConverter.ToUInt16(blockData, offset + 4);
             byte nameLen = blockData[offset + 6];
 
-            if (recLen == 0 || inode == 0) break;
+            if (recLen == 0) break;
 
-            if (nameLen > 0 && offset + 8 + nameLen <= blockData.Length)
+            if (inode != 0 && nameLen > 0 && offset + 8 + nameLen <= blockData.Length)
             {
                 string name = System.Text.Encoding.UTF8.GetString(blockData, offset + 8, nameLen);
                 if (name != "." && name != "..")
