@@ -40,10 +40,10 @@ public class ReaderTests
         fs.Write(mbr);
     }
 
-    static async Task<SimpleExt4Reader> OpenAsync(long offset = Ext4Offset)
+    static async Task<SimpleExt4Reader> OpenAsync()
     {
         var stream = new FileStream(Image, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var reader = new SimpleExt4Reader(stream, offset);
+        var reader = new SimpleExt4Reader(stream, Ext4Offset);
         Assert.True(await reader.InitializeAsync());
         return reader;
     }
