@@ -53,31 +53,37 @@ public class Fat32Reader
         try
         {
             // Søg efter volumes
-            var searcher = new ManagementObjectSearcher(
+            using var searcher = new ManagementObjectSearcher(
                 "SELECT * FROM Win32_LogicalDisk WHERE DriveType = 2 OR DriveType = 3");
+            using ManagementObjectCollection disks = searcher.Get();
 
-            foreach (ManagementObject disk in searcher.Get())
+            foreach (ManagementObject disk in disks)
             {
+                using (disk)
                 try
                 {
                     // Find partitionen der matcher offset
-                    var partitions = disk.GetRelated("Win32_DiskPartition");
+                    using ManagementObjectCollection partitions = disk.GetRelated("Win32_DiskPartition");
                     foreach (ManagementObject partition in partitions.Cast<ManagementObject>())
                     {
-                        // The offset only has to land within 1024 bytes of the measured one; the
-                        // first volume that matches wins.
-                        long startOffset = Convert.ToInt64(partition["StartingOffset"]);
-                        
-                        // Match med vores målte offset (med lille tolerance)
-                        if (Math.Abs(startOffset - _partitionOffset) < 1024)
+                        using (partition)
                         {
-                            string? deviceId = disk["DeviceID"]?.ToString();
-                            if (!string.IsNullOrEmpty(deviceId))
+                            // The partition must lie on our disk (\\.\PHYSICALDRIVEn), and its offset
+                            // only has to land within 1024 bytes of the measured one.
+                            long startOffset = Convert.ToInt64(partition["StartingOffset"]);
+                            bool onDisk = string.Equals(_deviceId, $@"\\.\PHYSICALDRIVE{partition["DiskIndex"]}", StringComparison.OrdinalIgnoreCase);
+                        
+                            // Match med vores målte offset (med lille tolerance)
+                            if (onDisk && Math.Abs(startOffset - _partitionOffset) < 1024)
                             {
-                                // The trailing backslash makes the drive letter a root path, so
-                                // Path.Combine yields "E:\settings.json" rather than a
-                                // drive-relative path.
-                                return deviceId + "\\";
+                                string? deviceId = disk["DeviceID"]?.ToString();
+                                if (!string.IsNullOrEmpty(deviceId))
+                                {
+                                    // The trailing backslash makes the drive letter a root path, so
+                                    // Path.Combine yields "E:\settings.json" rather than a
+                                    // drive-relative path.
+                                    return deviceId + "\\";
+                                }
                             }
                         }
                     }

@@ -161,7 +161,7 @@ public class SimpleExt4Reader
 
             // Extents
             uint bytesRead = 0;
-            List<Extent> extents = ParseExtentTree(dirInode.BlockData);
+            List<Extent> extents = await ParseExtentTreeAsync(dirInode.BlockData, cancellationToken);
             foreach (Extent ext in extents)
             {
                 long physBlock = ((long)ext.StartHi << 32) | ext.StartLo;
@@ -207,7 +207,7 @@ public class SimpleExt4Reader
         return result;
     }
 
-    private List<Extent> ParseExtentTree(byte[] blockData)
+    private async Task<List<Extent>> ParseExtentTreeAsync(byte[] blockData, CancellationToken cancellationToken)
     {
         var extents = new List<Extent>();
         ushort magic = BitConverter.ToUInt16(blockData, 0); // Should be 0xF30A
@@ -231,6 +231,19 @@ public class SimpleExt4Reader
                     StartLo = BitConverter.ToUInt32(blockData, pos + 8)
                 };
                 extents.Add(ext);
+            }
+        }
+        else
+        {
+            // Index entries: each points at the block of the next level down
+            for (int i = 0; i < entries; i++)
+            {
+                int pos = 12 + (i * 12);
+                if (pos + 12 > blockData.Length) break;
+
+                long leafBlock = ((long)BitConverter.ToUInt16(blockData, pos + 8) << 32) | BitConverter.ToUInt32(blockData, pos + 4);
+                byte[] child = await ReadAlignedDataAsync(_partitionOffset + leafBlock * _superblock.BlockSize, (int)_superblock.BlockSize, cancellationToken);
+                extents.AddRange(await ParseExtentTreeAsync(child, cancellationToken));
             }
         }
 
@@ -274,7 +287,7 @@ public class SimpleExt4Reader
 
         if ((fileInode.Flags & 0x00080000) != 0)
         {
-            List<Extent> extents = ParseExtentTree(fileInode.BlockData);
+            List<Extent> extents = await ParseExtentTreeAsync(fileInode.BlockData, cancellationToken);
             foreach (Extent ext in extents)
             {
                 long physBlock = ((long)ext.StartHi << 32) | ext.StartLo;

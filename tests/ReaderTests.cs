@@ -7,10 +7,11 @@ public class ReaderTests
 {
     const long Ext4Offset = 1048576; // partition 1 at LBA 2048
     static readonly string Folder = Directory.CreateTempSubdirectory("diskreaders").FullName;
-    static readonly byte[] Big = Enumerable.Range(0, 300_000).Select(i => (byte)(i * 7 % 251)).ToArray();
+    static readonly byte[] Big = Enumerable.Range(0, 5_000_000).Select(i => (byte)(i * 7 % 251)).ToArray();
     static readonly string Image = MakeImage();
 
     // An MBR whose partition 1 starts at LBA 2048, with an ext4 file system made by mke2fs behind it.
+    // Its block groups are 1 MiB without flex_bg, so big.bin is split up and needs an extent tree of depth 1.
     static string MakeImage()
     {
         string root = Path.Combine(Folder, "root");
@@ -22,7 +23,7 @@ public class ReaderTests
             File.WriteAllText(Path.Combine(root, "many", $"f{i}"), "");
 
         string image = Path.Combine(Folder, "disk.img");
-        using (var mke2fs = Process.Start("mke2fs", ["-q", "-t", "ext4", "-b", "4096", "-E", $"offset={Ext4Offset}", "-d", root, image, "16M"]))
+        using (var mke2fs = Process.Start("mke2fs", ["-q", "-t", "ext4", "-b", "4096", "-g", "256", "-O", "^flex_bg", "-E", $"offset={Ext4Offset}", "-d", root, image, "16M"]))
         {
             mke2fs.WaitForExit();
             Assert.Equal(0, mke2fs.ExitCode);
