@@ -64,7 +64,7 @@ public class Fat32Reader
                 {
                     // Find partitionen der matcher offset
                     using ManagementObjectCollection partitions = disk.GetRelated("Win32_DiskPartition");
-                    foreach (ManagementObject partition in partitions.Cast<ManagementObject>())
+                    foreach (ManagementObject partition in partitions)
                     {
                         using (partition)
                         {

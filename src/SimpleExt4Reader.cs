@@ -114,7 +114,7 @@ public class SimpleExt4Reader
         int descOffsetInSector = (int)(descOffset - alignedDescOffset);
 
         _diskStream.Seek(alignedDescOffset, SeekOrigin.Begin);
-        int readSize = ((int)_superblock.DescSize + descOffsetInSector + 511) / 512 * 512;
+        int readSize = (_superblock.DescSize + descOffsetInSector + 511) / 512 * 512;
         byte[] sectorData = new byte[readSize];
         await _diskStream.ReadAsync(sectorData, 0, readSize, cancellationToken);
 
@@ -130,7 +130,7 @@ public class SimpleExt4Reader
         int inodeOffsetInSector = (int)(inodeOffset - alignedInodeOffset);
 
         _diskStream.Seek(alignedInodeOffset, SeekOrigin.Begin);
-        int inodeReadSize = ((int)(inodeOffsetInSector + _superblock.InodeSize) + 511) / 512 * 512;
+        int inodeReadSize = (inodeOffsetInSector + _superblock.InodeSize + 511) / 512 * 512;
         byte[] inodeSectorData = new byte[inodeReadSize];
         await _diskStream.ReadAsync(inodeSectorData, 0, inodeReadSize, cancellationToken);
 
@@ -196,7 +196,7 @@ public class SimpleExt4Reader
     {
         long alignedOffset = (offset / 512) * 512;
         int offsetInSector = (int)(offset - alignedOffset);
-        int totalLength = ((int)offset + length - (int)alignedOffset + 511) / 512 * 512;
+        int totalLength = (offsetInSector + length + 511) / 512 * 512;
 
         _diskStream.Seek(alignedOffset, SeekOrigin.Begin);
         byte[] sectorData = new byte[totalLength];
